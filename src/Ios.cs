@@ -413,7 +413,7 @@ public static class Ios
             result = await Task.Run(
                     () => RecoveryReader.Read(
                         selectedEcid,
-                        includeBootManifest: true),
+                        detailed: true),
                     cancellationToken)
                 .ConfigureAwait(false);
 
@@ -1128,7 +1128,7 @@ public static class Ios
 
                     IosDevice full = RecoveryReader.Read(
                         eventEcid,
-                        includeBootManifest: false);
+                        detailed: false);
 
                     // Event-driven reads never count as detailed. Only DeviceInfoAsync sets
                     // HasDetailedInfo to true.
