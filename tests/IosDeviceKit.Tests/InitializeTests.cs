@@ -36,6 +36,15 @@ public class InitializeTests : IDisposable
     }
 
     [Fact]
+    public void Initialize_WhileTheMonitorRuns_IsRefused()
+    {
+        SimulatedDevices.Start();
+
+        Assert.Throws<IosException>(() => Ios.Initialize(SimulatedDevices.NativeFolder));
+        Assert.True(Ios.IsRegistered);
+    }
+
+    [Fact]
     public void RegisterEvent_BeforeInitialize_RaisesErrorAndFails()
     {
         PropertyInfo directory = typeof(NativeRuntime).GetProperty(nameof(NativeRuntime.DirectoryPath), BindingFlags.Static | BindingFlags.NonPublic)!;
