@@ -112,30 +112,57 @@ int device_is(plist_t device, const char *key, const char *value)
 struct watcher {
     pthread_t thread;
     atomic_int stop;
-    void (*poll)(watcher *, void *);
-    void (*free_state)(void *);
-    void *state;
+    plist_t (*snapshot)(void);
+    watcher_report report;
+    watcher_callback callback;
+    void *user_data;
+    plist_t first;
 };
+
+static void report_changes(watcher *w, plist_t seen, plist_t now)
+{
+    plist_dict_iter it = NULL;
+    char *key = NULL;
+    plist_t value = NULL;
+    plist_dict_new_iter(seen, &it);
+    for (plist_dict_next_item(seen, it, &key, &value); key; free(key), plist_dict_next_item(seen, it, &key, &value))
+        if (!plist_dict_get_item(now, key) && !atomic_load(&w->stop)) w->report(key, value, NULL, w->callback, w->user_data);
+    free(it);
+    it = NULL;
+    plist_dict_new_iter(now, &it);
+    for (plist_dict_next_item(now, it, &key, &value); key; free(key), plist_dict_next_item(now, it, &key, &value))
+        if (!atomic_load(&w->stop)) w->report(key, plist_dict_get_item(seen, key), value, w->callback, w->user_data);
+    free(it);
+}
 
 static void *watch(void *argument)
 {
     watcher *w = argument;
+    plist_t seen = plist_new_dict();
+    plist_t now = w->first;
     while (!atomic_load(&w->stop)) {
-        w->poll(w, w->state);
+        report_changes(w, seen, now);
+        plist_free(seen);
+        seen = now;
         usleep(100 * 1000);
+        now = w->snapshot();
     }
-    w->free_state(w->state);
+    plist_free(seen);
+    plist_free(now);
     free(w);
     return NULL;
 }
 
-watcher *watcher_start(void (*poll)(watcher *, void *), void (*free_state)(void *), void *state)
+watcher *watcher_start(plist_t (*snapshot)(void), watcher_report report, watcher_callback callback, void *user_data)
 {
     watcher *w = calloc(1, sizeof *w);
-    w->poll = poll;
-    w->free_state = free_state;
-    w->state = state;
+    w->snapshot = snapshot;
+    w->report = report;
+    w->callback = callback;
+    w->user_data = user_data;
+    w->first = snapshot();
     if (pthread_create(&w->thread, NULL, watch, w) != 0) {
+        plist_free(w->first);
         free(w);
         return NULL;
     }
@@ -146,9 +173,4 @@ watcher *watcher_start(void (*poll)(watcher *, void *), void (*free_state)(void 
 void watcher_stop(watcher *w)
 {
     atomic_store(&w->stop, 1);
-}
-
-int watcher_stopped(watcher *w)
-{
-    return atomic_load(&w->stop);
 }

@@ -18,12 +18,15 @@ void devices_unlock(int fd);
 const char *device_string(plist_t device, const char *key);
 int device_is(plist_t device, const char *key, const char *value);
 
-/* A thread that calls poll(state) every 100 ms until watcher_stop; poll sees the stop flag
- * through watcher_stopped and the watcher frees state with free_state when it ends. */
+/* A thread that watches the devices through snapshot, a dict from a key to a value, taken first
+ * when it starts and again every 100 ms. After each snapshot it calls report for every key that
+ * went (after NULL), then for every key now there (before NULL when it came), passing on callback
+ * and user_data, until watcher_stop. */
 typedef struct watcher watcher;
-watcher *watcher_start(void (*poll)(watcher *, void *), void (*free_state)(void *), void *state);
-/* Returns at once, even while poll is blocked in a callback: the thread ends on its own. */
+typedef void (*watcher_callback)(void);
+typedef void (*watcher_report)(const char *key, plist_t before, plist_t after, watcher_callback callback, void *user_data);
+watcher *watcher_start(plist_t (*snapshot)(void), watcher_report report, watcher_callback callback, void *user_data);
+/* Returns at once, even while report is blocked in a callback: the thread ends on its own. */
 void watcher_stop(watcher *w);
-int watcher_stopped(watcher *w);
 
 #endif

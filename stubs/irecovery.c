@@ -130,27 +130,9 @@ static plist_t find_boot(plist_t list, unsigned long long ecid)
     return NULL;
 }
 
-/* The watcher's view of the last poll: one entry per device in a boot mode, keyed by mode and
- * serial string. */
-typedef struct {
-    irecv_device_event_cb_t callback;
-    void *user_data;
-    plist_t seen; /* dict: "mode serial string" -> a copy of the device */
-} subscription;
-
-static void notify(watcher *w, subscription *s, int type, plist_t device)
+/* The watched devices: each one in a boot mode, keyed by mode and serial string. */
+static plist_t snapshot(void)
 {
-    if (watcher_stopped(w)) return;
-    struct device_info info;
-    read_info(device, &info);
-    irecv_device_event_t event = { type, mode_id(device), &info };
-    s->callback(&event, s->user_data);
-    free_info(&info);
-}
-
-static void poll_devices(watcher *w, void *state)
-{
-    subscription *s = state;
     plist_t list = devices_load();
     plist_t now = plist_new_dict();
     for (uint32_t i = 0; i < plist_array_get_size(list); i++) {
@@ -159,41 +141,27 @@ static void poll_devices(watcher *w, void *state)
         snprintf(key, sizeof key, "%x %s", mode_id(device), device_string(device, "SerialString"));
         if (mode_id(device)) plist_dict_set_item(now, key, plist_copy(device));
     }
-    plist_dict_iter it = NULL;
-    char *key = NULL;
-    plist_t device = NULL;
-    plist_dict_new_iter(s->seen, &it);
-    for (plist_dict_next_item(s->seen, it, &key, &device); key; free(key), plist_dict_next_item(s->seen, it, &key, &device))
-        if (!plist_dict_get_item(now, key)) notify(w, s, EVENT_REMOVE, device);
-    free(it);
-    it = NULL;
-    plist_dict_new_iter(now, &it);
-    for (plist_dict_next_item(now, it, &key, &device); key; free(key), plist_dict_next_item(now, it, &key, &device))
-        if (!plist_dict_get_item(s->seen, key)) notify(w, s, EVENT_ADD, device);
-    free(it);
-    plist_free(s->seen);
-    s->seen = now;
     plist_free(list);
+    return now;
 }
 
-static void free_subscription(void *state)
+static void report(const char *key, plist_t before, plist_t after, watcher_callback callback, void *user_data)
 {
-    subscription *s = state;
-    plist_free(s->seen);
-    free(s);
+    (void)key;
+    if (before && after) return;
+    plist_t device = after ? after : before;
+    struct device_info info;
+    read_info(device, &info);
+    irecv_device_event_t event = { after ? EVENT_ADD : EVENT_REMOVE, mode_id(device), &info };
+    ((irecv_device_event_cb_t)callback)(&event, user_data);
+    free_info(&info);
 }
 
 int irecv_device_event_subscribe(watcher **context, irecv_device_event_cb_t callback, void *user_data)
 {
     if (!context || !callback) return IRECV_E_INVALID_INPUT;
-    subscription *s = calloc(1, sizeof *s);
-    s->callback = callback;
-    s->user_data = user_data;
-    s->seen = plist_new_dict();
-    *context = watcher_start(poll_devices, free_subscription, s);
-    if (*context) return 0;
-    free_subscription(s);
-    return IRECV_E_UNKNOWN_ERROR;
+    *context = watcher_start(snapshot, report, (watcher_callback)callback, user_data);
+    return *context ? 0 : IRECV_E_UNKNOWN_ERROR;
 }
 
 int irecv_device_event_unsubscribe(watcher *context)

@@ -30,14 +30,7 @@ static plist_t find_normal(plist_t list, const char *udid)
     return NULL;
 }
 
-/* The watcher's view of the last poll: the normal-mode UDIDs and whether each was trusted. */
-typedef struct {
-    idevice_event_cb_t callback;
-    void *user_data;
-    plist_t seen;  /* dict: UDID -> bool trusted */
-    plist_t first; /* the devices at subscribe, reported by the first poll */
-} subscription;
-
+/* The watched devices: the normal-mode UDIDs, each with whether it is trusted. */
 static plist_t snapshot(void)
 {
     plist_t list = devices_load();
@@ -52,57 +45,20 @@ static plist_t snapshot(void)
     return now;
 }
 
-static void notify(watcher *w, subscription *s, int event, const char *udid)
+static void report(const char *udid, plist_t before, plist_t after, watcher_callback callback, void *user_data)
 {
-    if (watcher_stopped(w)) return;
+    int event = !after ? EVENT_REMOVE : !before ? EVENT_ADD
+        : plist_bool_val_is_true(after) && !plist_bool_val_is_true(before) ? EVENT_PAIRED : 0;
+    if (!event) return;
     idevice_event_t e = { event, udid, CONNECTION_USBMUXD };
-    s->callback(&e, s->user_data);
-}
-
-static void poll_devices(watcher *w, void *state)
-{
-    subscription *s = state;
-    plist_t now = s->first ? s->first : snapshot();
-    s->first = NULL;
-    plist_dict_iter it = NULL;
-    char *udid = NULL;
-    plist_t trusted = NULL;
-    plist_dict_new_iter(s->seen, &it);
-    for (plist_dict_next_item(s->seen, it, &udid, &trusted); udid; free(udid), plist_dict_next_item(s->seen, it, &udid, &trusted))
-        if (!plist_dict_get_item(now, udid)) notify(w, s, EVENT_REMOVE, udid);
-    free(it);
-    it = NULL;
-    plist_dict_new_iter(now, &it);
-    for (plist_dict_next_item(now, it, &udid, &trusted); udid; free(udid), plist_dict_next_item(now, it, &udid, &trusted)) {
-        plist_t before = plist_dict_get_item(s->seen, udid);
-        if (!before) notify(w, s, EVENT_ADD, udid);
-        else if (plist_bool_val_is_true(trusted) && !plist_bool_val_is_true(before)) notify(w, s, EVENT_PAIRED, udid);
-    }
-    free(it);
-    plist_free(s->seen);
-    s->seen = now;
-}
-
-static void free_subscription(void *state)
-{
-    subscription *s = state;
-    plist_free(s->seen);
-    plist_free(s->first);
-    free(s);
+    ((idevice_event_cb_t)callback)(&e, user_data);
 }
 
 int idevice_events_subscribe(watcher **context, idevice_event_cb_t callback, void *user_data)
 {
     if (!context || !callback) return IDEVICE_E_INVALID_ARG;
-    subscription *s = calloc(1, sizeof *s);
-    s->callback = callback;
-    s->user_data = user_data;
-    s->seen = plist_new_dict();
-    s->first = snapshot();
-    *context = watcher_start(poll_devices, free_subscription, s);
-    if (*context) return 0;
-    free_subscription(s);
-    return IDEVICE_E_INVALID_ARG;
+    *context = watcher_start(snapshot, report, (watcher_callback)callback, user_data);
+    return *context ? 0 : IDEVICE_E_INVALID_ARG;
 }
 
 int idevice_events_unsubscribe(watcher *context)
