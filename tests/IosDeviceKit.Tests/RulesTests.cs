@@ -43,6 +43,7 @@ public class RulesTests
     public void IBootIosMapper_GetIosVersion_TrimsAndIgnoresCase()
     {
         Assert.Equal("2.0", IBootIosMapper.GetIosVersion("  IBOOT-294\r\n"));
+        Assert.Equal("18.0", IBootIosMapper.GetIosVersion("iBoot-11881.0.285.0.3~32"));
         Assert.Null(IBootIosMapper.GetIosVersion("iBoot-294.0"));
         Assert.Null(IBootIosMapper.GetIosVersion(" "));
     }
