@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -484,7 +483,6 @@ namespace IosDeviceKit.Readers
 
         internal static IosDevice Read(ulong ecid, bool detailed = false)
         {
-            Stopwatch sw = Stopwatch.StartNew();
             // Opening and querying recovery clients is serialized across all callers, so
             // concurrent reads cannot race for the same USB device. The lock is held until the
             // client is closed.
@@ -493,23 +491,19 @@ namespace IosDeviceKit.Readers
                 IntPtr client = IntPtr.Zero;
                 try
                 {
-                    Stopwatch step = Stopwatch.StartNew();
                     client = OpenClient(ecid);
-                    step.Restart();
 
                     int rawMode;
                     IosMode mode = Native.RecoveryNative.irecv_get_mode(client, out rawMode) == 0
                         ? Native.RecoveryNative.ModeToIosMode(rawMode)
                         : IosMode.Unknown;
 
-                    step.Restart();
                     IntPtr deviceInfoPointer = Native.RecoveryNative.irecv_get_device_info(client);
                     if (deviceInfoPointer == IntPtr.Zero)
                     {
                         throw new IosException("irecv_get_device_info returned null.");
                     }
 
-                    step.Restart();
                     string buildVersion = "N/A";
                     // The build-version environment variable is read only when detailed info is
                     // requested and the device is in Recovery mode, not in other irecv modes.
@@ -526,7 +520,6 @@ namespace IosDeviceKit.Readers
                         }
                     }
 
-                    step.Restart();
                     // DeviceInfo is copied out of native memory by value. Its string and nonce
                     // pointers still point into memory owned by the client, so they must be read
                     // before irecv_close runs in the finally block.
@@ -546,13 +539,11 @@ namespace IosDeviceKit.Readers
                     string ios7Product = "N/A";
                     string ios7Hardware = "N/A";
                     string ios7Board = "N/A";
-                    step.Restart();
                     IntPtr databasePointer;
                     if (Native.RecoveryNative.irecv_devices_get_device_by_client(
                             client, out databasePointer) == 0 &&
                         databasePointer != IntPtr.Zero)
                     {
-                        step.Restart();
                         Native.RecoveryNative.DatabaseDevice database =
                             (Native.RecoveryNative.DatabaseDevice)Marshal.PtrToStructure(
                                 databasePointer, typeof(Native.RecoveryNative.DatabaseDevice));
@@ -562,18 +553,14 @@ namespace IosDeviceKit.Readers
                         ios7Board = SafeString(database.DisplayName);
                     }
 
-                    step.Restart();
                     // An ECID of 0 is shown as "N/A". The Id is the mode name in lowercase plus
                     // the ECID, for example "recovery:0x000012345678abcd", so all devices with
                     // ECID 0 share one Id.
                     string ecidHex = info.Ecid == 0 ? "N/A" : "0x" + info.Ecid.ToString("x16");
                     string serial = SafeString(info.SerialString);
-                    step.Restart();
                     string pwnd = ExtractSerialTag(serial, "PWND");
-                    step.Restart();
                     string apNonce = BytesToHex(info.ApNonce, info.ApNonceSize);
                     string sepNonce = BytesToHex(info.SepNonce, info.SepNonceSize);
-                    step.Restart();
                     return new IosDevice
                     {
                         Id = mode.ToString().ToLowerInvariant() + ":" + ecidHex,
@@ -603,7 +590,6 @@ namespace IosDeviceKit.Readers
                 {
                     if (client != IntPtr.Zero)
                     {
-                        Stopwatch cleanup = Stopwatch.StartNew();
                         try { Native.RecoveryNative.irecv_close(client); } catch { }
                     }
                 }
