@@ -740,10 +740,7 @@ public static class Ios
                     "Không thể xác minh ECID của Recovery device.");
 
             RecoveryNative.DeviceInfo deviceInfo =
-                (RecoveryNative.DeviceInfo)
-                    Marshal.PtrToStructure(
-                        deviceInfoPtr,
-                        typeof(RecoveryNative.DeviceInfo))!;
+                Marshal.PtrToStructure<RecoveryNative.DeviceInfo>(deviceInfoPtr);
 
             // The open may have fallen back to a call that is not limited by attempts, so the
             // opened device is checked against the selection before anything is changed on it.
@@ -1002,10 +999,7 @@ public static class Ios
         try
         {
             MobileNative.DeviceEvent deviceEvent =
-                (MobileNative.DeviceEvent)
-                    Marshal.PtrToStructure(
-                        eventPointer,
-                        typeof(MobileNative.DeviceEvent))!;
+                Marshal.PtrToStructure<MobileNative.DeviceEvent>(eventPointer);
 
             String? udid = PtrToString(deviceEvent.Udid);
 
@@ -1093,10 +1087,7 @@ public static class Ios
         try
         {
             RecoveryNative.DeviceEvent deviceEvent =
-                (RecoveryNative.DeviceEvent)
-                    Marshal.PtrToStructure(
-                        eventPointer,
-                        typeof(RecoveryNative.DeviceEvent))!;
+                Marshal.PtrToStructure<RecoveryNative.DeviceEvent>(eventPointer);
 
             IosMode mode =
                 RecoveryNative.ModeToIosMode(
@@ -1187,10 +1178,7 @@ private static ulong ReadRecoveryEventEcid(
     try
     {
         RecoveryNative.DeviceInfo deviceInfo =
-            (RecoveryNative.DeviceInfo)
-                Marshal.PtrToStructure(
-                    deviceInfoPointer,
-                    typeof(RecoveryNative.DeviceInfo))!;
+            Marshal.PtrToStructure<RecoveryNative.DeviceInfo>(deviceInfoPointer);
 
         return deviceInfo.Ecid;
     }

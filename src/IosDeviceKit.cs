@@ -523,10 +523,7 @@ namespace IosDeviceKit.Readers
                     // DeviceInfo is copied out of native memory by value. Its string and nonce
                     // pointers still point into memory owned by the client, so they must be read
                     // before irecv_close runs in the finally block.
-                    Native.RecoveryNative.DeviceInfo info = (Native.RecoveryNative.DeviceInfo)Marshal.PtrToStructure(
-                        deviceInfoPointer,
-                        typeof(Native.RecoveryNative.DeviceInfo)
-                    );
+                    Native.RecoveryNative.DeviceInfo info = Marshal.PtrToStructure<Native.RecoveryNative.DeviceInfo>(deviceInfoPointer);
 
                     // With ecid 0 the first device found is opened, so the check applies only when
                     // a specific ECID was asked for. This stops the reader from reporting data
@@ -545,8 +542,7 @@ namespace IosDeviceKit.Readers
                         databasePointer != IntPtr.Zero)
                     {
                         Native.RecoveryNative.DatabaseDevice database =
-                            (Native.RecoveryNative.DatabaseDevice)Marshal.PtrToStructure(
-                                databasePointer, typeof(Native.RecoveryNative.DatabaseDevice));
+                            Marshal.PtrToStructure<Native.RecoveryNative.DatabaseDevice>(databasePointer);
 
                         ios7Product = SafeString(database.ProductType);
                         ios7Hardware = SafeString(database.HardwareModel);
