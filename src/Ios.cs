@@ -705,31 +705,31 @@ public static class Ios
                 statusCallback,
                 "Connecting to selected Recovery device: " + ecidText);
 
-            Int32 intValue;
+            Int32 result;
 
             try
             {
-                intValue = RecoveryNative.irecv_open_with_ecid_and_attempts(
+                result = RecoveryNative.irecv_open_with_ecid_and_attempts(
                     out client,
                     ecid,
                     10);
             }
             catch (EntryPointNotFoundException)
             {
-                intValue = RecoveryNative.irecv_open_with_ecid(
+                result = RecoveryNative.irecv_open_with_ecid(
                     out client,
                     ecid);
             }
 
-            if (intValue != 0 || client == IntPtr.Zero)
+            if (result != 0 || client == IntPtr.Zero)
             {
                 throw new IosException(
                     "Không thể mở Recovery device " +
                     ecidText +
                     ". Error: " +
-                    intValue +
+                    result +
                     " (" +
-                    RecoveryNative.ErrorName(intValue) +
+                    RecoveryNative.ErrorName(result) +
                     ")");
             }
 
@@ -762,24 +762,24 @@ public static class Ios
 
             // auto-boot must be set and then saved before the reboot. If either call fails, the
             // reboot is never sent, so the device is not restarted with the setting left unsaved.
-            intValue = RecoveryNative.irecv_setenv(
+            result = RecoveryNative.irecv_setenv(
                 client,
                 "auto-boot",
                 "true");
 
-            if (intValue != 0)
+            if (result != 0)
             {
                 throw new IosException(
-                    "irecv_setenv failed: " + intValue);
+                    "irecv_setenv failed: " + result);
             }
 
-            intValue = RecoveryNative.irecv_saveenv(
+            result = RecoveryNative.irecv_saveenv(
                 client);
 
-            if (intValue != 0)
+            if (result != 0)
             {
                 throw new IosException(
-                    "irecv_saveenv failed: " + intValue);
+                    "irecv_saveenv failed: " + result);
             }
 
             cancellationToken.ThrowIfCancellationRequested();
@@ -788,12 +788,12 @@ public static class Ios
                 statusCallback,
                 "Rebooting selected device to Normal Mode...");
 
-            intValue = RecoveryNative.irecv_reboot(client);
+            result = RecoveryNative.irecv_reboot(client);
 
-            if (intValue != 0)
+            if (result != 0)
             {
                 throw new IosException(
-                    "irecv_reboot failed: " + intValue);
+                    "irecv_reboot failed: " + result);
             }
 
             SendStatus(
@@ -1388,7 +1388,7 @@ private static ulong ReadRecoveryEventEcid(
                 {
                     // This matches any entry that is not Normal, whatever the mode argument is. An
                     // entry is removed when it has the same ECID in Recovery or DFU form.
-                    Boolean sameMode =
+                    Boolean notNormal =
                         pair.Value.Mode != IosMode.Normal;
 
                     Boolean sameEcid =
@@ -1396,7 +1396,7 @@ private static ulong ReadRecoveryEventEcid(
                             pair.Value.Ecid,
                             ecidText);
 
-                    if (sameMode && sameEcid)
+                    if (notNormal && sameEcid)
                     {
                         targetKey = pair.Key;
                         removed = pair.Value;

@@ -307,12 +307,12 @@ namespace IosDeviceKit.Readers
                 // returns for a missing key and do not fail the read.
                 Dictionary<string, string> diskUsage = ReadDomain(lockdown, "com.apple.disk_usage");
                 Dictionary<string, string> battery = ReadDomain(lockdown, "com.apple.mobile.battery");
-                Dictionary<string, string> root2 = Internal.PlistParser.ParseFlatDictionary(plistXml);
+                Dictionary<string, string> lockdownValues = Internal.PlistParser.ParseFlatDictionary(plistXml);
 
-                string uniqueChipId = Internal.PlistParser.Get(root2, "UniqueChipID");
-                string uniqueDeviceId = Internal.PlistParser.GetFirst(root2, new[] { "UniqueDeviceID", "UniqueDeviceIDData" });
-                string imei = Internal.PlistParser.GetFirst(root2, new[] { "InternationalMobileEquipmentIdentity", "MobileEquipmentIdentifier" });
-                string imei2 = Internal.PlistParser.Get(root2, "InternationalMobileEquipmentIdentity2");
+                string uniqueChipId = Internal.PlistParser.Get(lockdownValues, "UniqueChipID");
+                string uniqueDeviceId = Internal.PlistParser.GetFirst(lockdownValues, new[] { "UniqueDeviceID", "UniqueDeviceIDData" });
+                string imei = Internal.PlistParser.GetFirst(lockdownValues, new[] { "InternationalMobileEquipmentIdentity", "MobileEquipmentIdentifier" });
+                string imei2 = Internal.PlistParser.Get(lockdownValues, "InternationalMobileEquipmentIdentity2");
 
                 return NormalReadResult.Ok(new IosDevice
                 {
@@ -322,47 +322,47 @@ namespace IosDeviceKit.Readers
                     Udid = udid,
                     Ecid = ToEcid(uniqueChipId),
 
-                    DeviceName = Internal.PlistParser.Get(root2, "DeviceName"),
-                    MarketingName = Internal.AppleDeviceDatabase.GetMarketingName(Internal.PlistParser.Get(root2, "ProductType")),
-                    ProductName = Internal.PlistParser.Get(root2, "ProductName"),
-                    ProductType = Internal.PlistParser.Get(root2, "ProductType"),
-                    ProductVersion = Internal.PlistParser.Get(root2, "ProductVersion"),
-                    HumanReadableProductVersion = Internal.PlistParser.Get(root2, "HumanReadableProductVersionString"),
-                    BuildVersion = Internal.PlistParser.Get(root2, "BuildVersion"),
-                    HardwareModel = Internal.PlistParser.Get(root2, "HardwareModel"),
-                    HardwarePlatform = Internal.PlistParser.Get(root2, "HardwarePlatform"),
-                    ModelNumber = Internal.PlistParser.Get(root2, "ModelNumber"),
-                    SerialNumber = Internal.PlistParser.Get(root2, "SerialNumber"),
-                    RegionInfo = Internal.PlistParser.Get(root2, "RegionInfo"),
-                    ActivationState = Internal.PlistParser.Get(root2, "ActivationState"),
+                    DeviceName = Internal.PlistParser.Get(lockdownValues, "DeviceName"),
+                    MarketingName = Internal.AppleDeviceDatabase.GetMarketingName(Internal.PlistParser.Get(lockdownValues, "ProductType")),
+                    ProductName = Internal.PlistParser.Get(lockdownValues, "ProductName"),
+                    ProductType = Internal.PlistParser.Get(lockdownValues, "ProductType"),
+                    ProductVersion = Internal.PlistParser.Get(lockdownValues, "ProductVersion"),
+                    HumanReadableProductVersion = Internal.PlistParser.Get(lockdownValues, "HumanReadableProductVersionString"),
+                    BuildVersion = Internal.PlistParser.Get(lockdownValues, "BuildVersion"),
+                    HardwareModel = Internal.PlistParser.Get(lockdownValues, "HardwareModel"),
+                    HardwarePlatform = Internal.PlistParser.Get(lockdownValues, "HardwarePlatform"),
+                    ModelNumber = Internal.PlistParser.Get(lockdownValues, "ModelNumber"),
+                    SerialNumber = Internal.PlistParser.Get(lockdownValues, "SerialNumber"),
+                    RegionInfo = Internal.PlistParser.Get(lockdownValues, "RegionInfo"),
+                    ActivationState = Internal.PlistParser.Get(lockdownValues, "ActivationState"),
 
                     UniqueChipId = uniqueChipId,
                     UniqueDeviceId = uniqueDeviceId,
-                    DieId = Internal.PlistParser.Get(root2, "DieID"),
-                    ChipId = Internal.PlistParser.Get(root2, "ChipID"),
-                    BoardId = Internal.PlistParser.Get(root2, "BoardId"),
+                    DieId = Internal.PlistParser.Get(lockdownValues, "DieID"),
+                    ChipId = Internal.PlistParser.Get(lockdownValues, "ChipID"),
+                    BoardId = Internal.PlistParser.Get(lockdownValues, "BoardId"),
 
-                    CpuArchitecture = Internal.PlistParser.Get(root2, "CPUArchitecture"),
-                    DeviceClass = Internal.PlistParser.Get(root2, "DeviceClass"),
-                    DeviceColor = Internal.PlistParser.Get(root2, "DeviceColor"),
+                    CpuArchitecture = Internal.PlistParser.Get(lockdownValues, "CPUArchitecture"),
+                    DeviceClass = Internal.PlistParser.Get(lockdownValues, "DeviceClass"),
+                    DeviceColor = Internal.PlistParser.Get(lockdownValues, "DeviceColor"),
 
-                    BasebandCertId = Internal.PlistParser.Get(root2, "BasebandCertId"),
-                    BasebandChipId = Internal.PlistParser.Get(root2, "BasebandChipID"),
-                    BasebandSerialNumber = Internal.PlistParser.Get(root2, "BasebandSerialNumber"),
-                    BasebandStatus = Internal.PlistParser.Get(root2, "BasebandStatus"),
-                    BasebandVersion = Internal.PlistParser.Get(root2, "BasebandVersion"),
+                    BasebandCertId = Internal.PlistParser.Get(lockdownValues, "BasebandCertId"),
+                    BasebandChipId = Internal.PlistParser.Get(lockdownValues, "BasebandChipID"),
+                    BasebandSerialNumber = Internal.PlistParser.Get(lockdownValues, "BasebandSerialNumber"),
+                    BasebandStatus = Internal.PlistParser.Get(lockdownValues, "BasebandStatus"),
+                    BasebandVersion = Internal.PlistParser.Get(lockdownValues, "BasebandVersion"),
 
                     Imei = imei,
                     Imei2 = imei2,
-                    Iccid = Internal.PlistParser.Get(root2, "IntegratedCircuitCardIdentity"),
-                    Imsi = Internal.PlistParser.Get(root2, "InternationalMobileSubscriberIdentity"),
-                    SimStatus = Internal.PlistParser.Get(root2, "SIMStatus"),
-                    SimTrayStatus = Internal.PlistParser.Get(root2, "SIMTrayStatus"),
-                    TelephonyCapability = Internal.PlistParser.Get(root2, "TelephonyCapability"),
+                    Iccid = Internal.PlistParser.Get(lockdownValues, "IntegratedCircuitCardIdentity"),
+                    Imsi = Internal.PlistParser.Get(lockdownValues, "InternationalMobileSubscriberIdentity"),
+                    SimStatus = Internal.PlistParser.Get(lockdownValues, "SIMStatus"),
+                    SimTrayStatus = Internal.PlistParser.Get(lockdownValues, "SIMTrayStatus"),
+                    TelephonyCapability = Internal.PlistParser.Get(lockdownValues, "TelephonyCapability"),
 
-                    WifiAddress = Internal.PlistParser.Get(root2, "WiFiAddress"),
-                    BluetoothAddress = Internal.PlistParser.Get(root2, "BluetoothAddress"),
-                    EthernetAddress = Internal.PlistParser.Get(root2, "EthernetAddress"),
+                    WifiAddress = Internal.PlistParser.Get(lockdownValues, "WiFiAddress"),
+                    BluetoothAddress = Internal.PlistParser.Get(lockdownValues, "BluetoothAddress"),
+                    EthernetAddress = Internal.PlistParser.Get(lockdownValues, "EthernetAddress"),
                     HasDetailedInfo = true,
 
                     TotalDiskCapacity = Internal.PlistParser.Get(diskUsage, "TotalDiskCapacity"),
@@ -512,10 +512,10 @@ namespace IosDeviceKit.Readers
                         IntPtr buildPointer = IntPtr.Zero;
                         if (Native.RecoveryNative.irecv_getenv(client, "build-version", out buildPointer) == 0 && buildPointer != IntPtr.Zero)
                         {
-                            string attrs = Marshal.PtrToStringAnsi(buildPointer);
-                            if (!string.IsNullOrWhiteSpace(attrs))
+                            string buildText = Marshal.PtrToStringAnsi(buildPointer);
+                            if (!string.IsNullOrWhiteSpace(buildText))
                             {
-                                buildVersion = attrs;
+                                buildVersion = buildText;
                             }
                         }
                     }
@@ -533,9 +533,9 @@ namespace IosDeviceKit.Readers
                         throw new IosException("Recovery ECID mismatch. Selected=0x" + ecid.ToString("x16") + ", Opened=0x" + info.Ecid.ToString("x16"));
                     }
 
-                    string ios7Product = "N/A";
-                    string ios7Hardware = "N/A";
-                    string ios7Board = "N/A";
+                    string databaseProductType = "N/A";
+                    string databaseHardwareModel = "N/A";
+                    string databaseDisplayName = "N/A";
                     IntPtr databasePointer;
                     if (Native.RecoveryNative.irecv_devices_get_device_by_client(
                             client, out databasePointer) == 0 &&
@@ -544,9 +544,9 @@ namespace IosDeviceKit.Readers
                         Native.RecoveryNative.DatabaseDevice database =
                             Marshal.PtrToStructure<Native.RecoveryNative.DatabaseDevice>(databasePointer);
 
-                        ios7Product = SafeString(database.ProductType);
-                        ios7Hardware = SafeString(database.HardwareModel);
-                        ios7Board = SafeString(database.DisplayName);
+                        databaseProductType = SafeString(database.ProductType);
+                        databaseHardwareModel = SafeString(database.HardwareModel);
+                        databaseDisplayName = SafeString(database.DisplayName);
                     }
 
                     // An ECID of 0 is shown as "N/A". The Id is the mode name in lowercase plus
@@ -563,9 +563,9 @@ namespace IosDeviceKit.Readers
                         Mode = mode,
                         Status = IosDeviceStatus.Connected,
                         Ecid = ecidHex,
-                        DeviceName = ios7Board,
-                        ProductType = ios7Product,
-                        HardwareModel = string.IsNullOrWhiteSpace(ios7Hardware) ? ios7Hardware : ios7Hardware.ToUpperInvariant(),
+                        DeviceName = databaseDisplayName,
+                        ProductType = databaseProductType,
+                        HardwareModel = string.IsNullOrWhiteSpace(databaseHardwareModel) ? databaseHardwareModel : databaseHardwareModel.ToUpperInvariant(),
                         SerialNumber = SafeString(info.Srnm),
                         Imei = SafeString(info.Imei),
                         Cpid = Hex(info.Cpid, 4),
