@@ -231,7 +231,7 @@ public static class Ios
                 RecoveryNative.irecv_send_file(
                     client,
                     filePath,
-                    0);
+                    RecoveryNative.IRECV_SEND_OPT_NONE);
 
             if (sendResult != 0)
             {
