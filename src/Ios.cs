@@ -1433,7 +1433,7 @@ private static ulong ReadRecoveryEventEcid(
             }
 
             if (!String.IsNullOrWhiteSpace(targetKey))
-                Devices.Remove(targetKey!);
+                Devices.Remove(targetKey);
         }
 
         // No DeviceDisconnected event is raised when no entry matched. The error is raised only
@@ -1525,7 +1525,7 @@ private static ulong ReadRecoveryEventEcid(
         // An optional "0x" prefix, in either case, is stripped before parsing as hex. For example,
         // "0x1A2B" gives 6699. Text over 16 hex digits overflows and returns false.
         return UInt64.TryParse(
-            ecid!.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+            ecid.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
                 ? ecid.Substring(2)
                 : ecid,
             System.Globalization.NumberStyles.HexNumber,

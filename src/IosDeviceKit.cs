@@ -310,8 +310,8 @@ namespace IosDeviceKit.Readers
                 Dictionary<string, string> lockdownValues = Internal.PlistParser.ParseFlatDictionary(plistXml);
 
                 string uniqueChipId = Internal.PlistParser.Get(lockdownValues, "UniqueChipID");
-                string uniqueDeviceId = Internal.PlistParser.GetFirst(lockdownValues, new[] { "UniqueDeviceID", "UniqueDeviceIDData" });
-                string imei = Internal.PlistParser.GetFirst(lockdownValues, new[] { "InternationalMobileEquipmentIdentity", "MobileEquipmentIdentifier" });
+                string uniqueDeviceId = Internal.PlistParser.GetFirst(lockdownValues, "UniqueDeviceID", "UniqueDeviceIDData");
+                string imei = Internal.PlistParser.GetFirst(lockdownValues, "InternationalMobileEquipmentIdentity", "MobileEquipmentIdentifier");
                 string imei2 = Internal.PlistParser.Get(lockdownValues, "InternationalMobileEquipmentIdentity2");
 
                 return NormalReadResult.Ok(new IosDevice
@@ -709,7 +709,7 @@ namespace IosDeviceKit.Readers
         /// </summary>
         private static string Hex(uint value, int digits)
         {
-            return "0x" + value.ToString("x" + digits.ToString());
+            return "0x" + value.ToString("x" + digits);
         }
 
         private static string BytesToHex(IntPtr pointer, uint length)
